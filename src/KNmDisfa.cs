@@ -125,13 +125,11 @@ namespace KNmDisfaBD
             }
             catch (TimeoutException te)
             {
+                // The server may have applied the delta before the reply timed out, so it is not
+                // sent again: the session is rebuilt and the client decides whether to repeat it.
                 InicializaServer();
 
-                Object vTemp1 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (vTemp1 == null)
-                    return System.DBNull.Value;
-                else
-                    return vTemp1;
+                throw new COMException(te.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -587,14 +585,11 @@ namespace KNmDisfaBD
             }
             catch (TimeoutException te)
             {
+                // As in AS_ApplyUpdates: the server may have run the statement before the reply timed
+                // out, so it is not run again.
                 InicializaServer();
 
-                Object[] vParams = (Object[])pDataIN;
-                Object[] vTemp;
-                int Salida = com.EjecutarSQL(vParams, out vTemp, out pStError);
-                pDataOUT = vTemp;
-
-                return Salida;
+                throw new COMException(te.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -28,7 +28,11 @@ namespace KNmDisfaServer
         public static ServiceHost Abrir(int puerto)
         {
             ServiceHost host = new ServiceHost(typeof(ServicioKNmDisfa));
-            host.AddServiceEndpoint(typeof(IKNmDisfaWCF), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + puerto + "/IKNmDisfaWCF");
+            // Mono's listener can miss a connection that comes just as it starts to wait for one, and
+            // finds it only when that wait ends: ReceiveTimeout bounds the wait, 10 minutes by default.
+            NetTcpBinding enlace = new NetTcpBinding(SecurityMode.None);
+            enlace.ReceiveTimeout = TimeSpan.FromSeconds(1);
+            host.AddServiceEndpoint(typeof(IKNmDisfaWCF), enlace, "net.tcp://localhost:" + puerto + "/IKNmDisfaWCF");
             host.Open();
             return host;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Text;
@@ -67,6 +68,19 @@ namespace KNmDisfaBD.Tests
             return (object[])filas;
         }
 
+        // A table whose insert takes the server most of a second, and a channel (private to
+        // KNmDisfa) that waits 0.1 s for a reply instead of a minute: the reply times out although
+        // the server inserts.
+        private static void TablaLenta(KNmDisfa cliente, string tabla)
+        {
+            Ejecutar(cliente, "CREATE TABLE " + tabla + "(n INTEGER)");
+            Ejecutar(cliente, "CREATE TABLE " + tabla + "_n(i INTEGER)");
+            Ejecutar(cliente, "INSERT INTO " + tabla + "_n WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 300) SELECT x FROM c");
+            Ejecutar(cliente, "CREATE TRIGGER " + tabla + "_t AFTER INSERT ON " + tabla + " BEGIN SELECT count(*) FROM " + tabla + "_n a, " + tabla + "_n b, " + tabla + "_n c; END");
+            object canal = typeof(KNmDisfa).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente);
+            ((IContextChannel)canal).OperationTimeout = TimeSpan.FromMilliseconds(100);
+        }
+
         private static byte[] Paquete(string filas)
         {
             return Encoding.UTF8.GetBytes(filas);
@@ -115,6 +129,11 @@ namespace KNmDisfaBD.Tests
 
                 Assert.Equal(-1, cliente.EjecutarSQL(new object[] { "SELEC x" }, out filas, out error));
                 Assert.Contains("syntax error", error);
+
+                // A timed-out insert is not run again after the reconnect.
+                TablaLenta(cliente, "sql_lenta");
+                Assert.Throws<COMException>(() => cliente.EjecutarSQL(new object[] { "INSERT INTO sql_lenta VALUES (1)" }, out filas, out error));
+                Assert.Equal(new object[] { "1" }, Ejecutar(cliente, "SELECT count(*) FROM sql_lenta"));
             }
         }
 
@@ -140,6 +159,11 @@ namespace KNmDisfaBD.Tests
                 Assert.Equal("3\tEva\n", Texto(servidor.AS_GetRecords("registros", -1, out leidas, 0, "SELECT * FROM registros WHERE id = 3", ref parametros, ref propietario)));
                 Assert.Equal(1, leidas);
                 Assert.Equal("", parametros);
+
+                // A delta whose reply timed out is not sent again after the reconnect.
+                TablaLenta(cliente, "registros_lenta");
+                Assert.Throws<COMException>(() => servidor.AS_ApplyUpdates("registros_lenta", Paquete("1\n"), -1, out errores, ref propietario));
+                Assert.Equal(new object[] { "1" }, Ejecutar(cliente, "SELECT count(*) FROM registros_lenta"));
             }
         }
 
@@ -250,8 +274,13 @@ namespace KNmDisfaBD.Tests
                 ((IAppServer)cliente).AS_GetRecords("programas", -1, out leidas, 0, "SELECT 5", ref parametros, ref propietario);
                 Assert.Equal(1, leidas);
 
+                // Mono reports the next broken session as a timeout, on which EjecutarSQL rebuilds the
+                // session but does not run the statement again.
                 host.Close();
                 host = Servidor.Abrir(otroPuerto);
+                object filas;
+                string error;
+                Assert.Throws<COMException>(() => cliente.EjecutarSQL(new object[] { "SELECT 6" }, out filas, out error));
                 Assert.Equal(new object[] { "6" }, Ejecutar(cliente, "SELECT 6"));
             }
             host.Close();
