@@ -211,8 +211,7 @@ namespace KNmDisfaBD
 
             try
             {
-                Object vTemp1 = com.AS_DataRequest(ProviderName, vParams);
-                return vTemp1;
+                return com.AS_DataRequest(ProviderName, vParams);
             }
             catch (FaultException fe)
             {
@@ -222,8 +221,7 @@ namespace KNmDisfaBD
             {
                 InicializaServer();
 
-                Object vTemp1 = com.AS_DataRequest(ProviderName, vParams);
-                return vTemp1;
+                return com.AS_DataRequest(ProviderName, vParams);
             }
             catch (TimeoutException te)
             {
@@ -239,8 +237,7 @@ namespace KNmDisfaBD
         {
             try
             {
-                Object vTemp1 = com.AS_GetProviderNames();
-                return vTemp1;
+                return com.AS_GetProviderNames();
             }
             catch (FaultException fe)
             {
@@ -250,8 +247,7 @@ namespace KNmDisfaBD
             {
                 InicializaServer();
 
-                Object vTemp1 = com.AS_GetProviderNames();
-                return vTemp1;
+                return com.AS_GetProviderNames();
             }
             catch (TimeoutException te)
             {
@@ -267,8 +263,7 @@ namespace KNmDisfaBD
         {
             try
             {
-                Object vTemp1 = com.AS_GetParams(ProviderName, ref OwnerData);
-                return vTemp1;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException fe)
             {
@@ -278,8 +273,7 @@ namespace KNmDisfaBD
             {
                 InicializaServer();
 
-                Object vTemp1 = com.AS_GetParams(ProviderName, ref OwnerData);
-                return vTemp1;
+                return com.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (TimeoutException te)
             {
@@ -295,8 +289,7 @@ namespace KNmDisfaBD
         {
             try
             {
-                Object vTemp1 = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return vTemp1;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException fe)
             {
@@ -306,8 +299,7 @@ namespace KNmDisfaBD
             {
                 InicializaServer();
 
-                Object vTemp1 = com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return vTemp1;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException te)
             {
@@ -429,10 +421,7 @@ namespace KNmDisfaBD
         {
             try
             {
-                Object vTemp1 = com.BuscarFechaServidor();
-                // Unboxes the result to DateTime, so a null result ends up in the general handler
-                // as a COM error.
-                return (DateTime)vTemp1;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException fe)
             {
@@ -508,8 +497,7 @@ namespace KNmDisfaBD
             try
             {
                 Object[] vParams = (Object[])pDataIN;
-                int Salida = com.GenerarRMT(vParams);
-                return Salida;
+                return com.GenerarRMT(vParams);
 
             }
             catch (FaultException fe)
