@@ -10,12 +10,12 @@ namespace ValreviaDiscovery
         public T Channel { get; private set; }
 
         /// <summary>
-        /// valueA is the application server's host name and valueB its TCP port. net.tcp gives the
-        /// session that the service contract requires.
+        /// Connects to the application server's host on its TCP port. net.tcp gives the session that
+        /// the service contract requires.
         /// </summary>
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string puerto)
         {
-            EndpointAddress direccion = new EndpointAddress(string.Format("net.tcp://{0}:{1}/{2}", valueA, valueB, typeof(T).Name));
+            EndpointAddress direccion = new EndpointAddress(string.Format("net.tcp://{0}:{1}/{2}", servidor, puerto, typeof(T).Name));
             ChannelFactory<T> fabrica = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), direccion);
             Channel = fabrica.CreateChannel();
         }
